@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 
 namespace DalteDor {
+    /// <summary>
+    /// The data member names are the JSON keys written by the server.
+    /// </summary>
     [DataContract]
     public sealed class LauncherFile {
         /// <summary>
@@ -39,6 +42,10 @@ namespace DalteDor {
         [DataMember(Name="sequence")] public long Sequence { get; set; }
     }
 
+    /// <summary>
+    /// A file with Original false had no prior copy; OriginalHash identifies the prior content when
+    /// one existed.
+    /// </summary>
     public sealed class LauncherJournalFile {
         public string Path;
         public bool Original;

@@ -80,15 +80,15 @@ namespace DalteDor {
       }
       return full;
     }
-    private static Uri BaseUri(string baseUrl) {
+    internal static Uri BaseUri(string baseUrl) {
       Uri u;
       // A trailing slash is forced so that relative URIs resolve inside this path. Credentials, a
       // query or a fragment in the address are rejected.
       if (!Uri.TryCreate(baseUrl.TrimEnd('/') + "/", UriKind.Absolute, out u) || (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps) || u.UserInfo != "" || u.Query != "" || u.Fragment != "") throw new InvalidDataException("Ungültige Launcher-Updateadresse.");
       return u;
     }
-    private static void Cancel(Func<bool> cancelled) { if (cancelled != null && cancelled()) throw new OperationCanceledException("Launcher-Update abgebrochen."); }
-    private static byte[] Download(Uri url, int limit, Func<bool> cancelled) {
+    internal static void Cancel(Func<bool> cancelled) { if (cancelled != null && cancelled()) throw new OperationCanceledException("Launcher-Update abgebrochen."); }
+    internal static byte[] Download(Uri url, int limit, Func<bool> cancelled) {
       Cancel(cancelled);
       var request = (HttpWebRequest)WebRequest.Create(url);
       // Redirects are off, so any 3xx response fails the OK check below instead of being followed.
@@ -106,11 +106,11 @@ namespace DalteDor {
         }
       }
     }
-    private static T Json<T>(byte[] raw) { using (var s = new MemoryStream(raw)) return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(s); }
+    internal static T Json<T>(byte[] raw) { using (var s = new MemoryStream(raw)) return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(s); }
     public static void Verify(byte[] raw, byte[] signature) {
       using (var rsa = new RSACryptoServiceProvider()) {
         rsa.PersistKeyInCsp = false;
-        rsa.FromXmlString(PublicKey);
+        rsa.FromXmlString(ReleaseKey.Xml);
         if (!rsa.VerifyData(raw, CryptoConfig.MapNameToOID("SHA256"), signature)) throw new InvalidDataException("Launcher-Updatesignatur stimmt nicht. Es wurden keine Dateien verändert.");
       }
     }
@@ -188,7 +188,7 @@ namespace DalteDor {
       try{return ResolveServer(root,baseUrl);}
       catch(WebException ex){HttpWebResponse response=ex.Response as HttpWebResponse;if(allowLegacy&&response!=null&&response.StatusCode==HttpStatusCode.NotFound){response.Dispose();return BaseUri(baseUrl).AbsoluteUri;}if(response!=null)response.Dispose();throw;}
     }
-    private static void WriteAtomic(string path, byte[] bytes) {
+    internal static void WriteAtomic(string path, byte[] bytes) {
       Directory.CreateDirectory(Path.GetDirectoryName(path));
       string tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
       // Flush(true) reaches the disk before the swap. File.Replace and File.Move then install the
