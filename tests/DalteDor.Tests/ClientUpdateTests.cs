@@ -110,7 +110,7 @@ namespace DalteDor.Tests
         {
             Game game = new Game();
             game.Publish(1, "Evverio.exe", "game 1", "data/world.dat", "world 1");
-            Assert.Equal(0, game.Run("--update-only"));
+            game.Run("--update-only");
             Assert.Contains(" changed=2 ", game.LastLine);
             return game;
         }

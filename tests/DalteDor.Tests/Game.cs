@@ -7,6 +7,9 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 
+// The window test runs the game, and a client update refuses to run beside it.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DalteDor.Tests
 {
     /// <summary>
