@@ -21,18 +21,35 @@ namespace DalteDor.Tests
             {
                 try
                 {
-                    for (int i = 0; i < 60 && !Process.GetProcessesByName("Evverio").Any(); i++)
-                    {
-                        // "Spielen" stays disabled until the check is done, so clicks before that are lost.
-                        Process.Start("xdotool", "search --name ^DalteDor$ mousemove --window %1 886 616 click 1").WaitForExit();
-                        Thread.Sleep(1000);
-                    }
+                    // "Spielen" stays disabled until the check is done, so clicks before that are lost.
+                    for (int i = 0; i < 60 && !Process.GetProcessesByName("Evverio").Any(); i++) Click("DalteDor", 886, 616);
                     Assert.Contains("CHECK version=1.1 sequence=1 changed=False", File.ReadAllText(game["Launcher/selfupdate.log"]));
                     Assert.Single(Process.GetProcessesByName("Evverio"));
                 }
                 finally
                 {
                     foreach (Process running in Process.GetProcessesByName("Evverio")) running.Kill();
+                    launcher.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void SettingsWritesTheConfigurationWhenItIsMissing()
+        {
+            Game game = new Game();
+            game.Publish(1, "Evverio.exe", "game 1");
+            using (Process launcher = Game.Start(game["DalteDor.exe"]))
+            {
+                try
+                {
+                    for (int i = 0; i < 60 && !Click("DalteDor", 338, 616); i++) { }
+                    File.Delete(game["DalteDor.ini"]);
+                    for (int i = 0; i < 60 && !File.Exists(game["DalteDor.ini"]); i++) Click("Launcher-Einstellungen", 394, 170);
+                    Assert.Equal("[Updates]\nBaseUrl=" + game.Url + "\n", File.ReadAllText(game["DalteDor.ini"]));
+                }
+                finally
+                {
                     launcher.Kill();
                 }
             }
@@ -79,6 +96,17 @@ namespace DalteDor.Tests
             Assert.True(status.Maintenance);
             File.WriteAllText(Path.Combine(game.Site, "realm.json"), "{\"maintenance\": false}");
             Assert.Throws<InvalidDataException>(() => RealmStatus.Fetch(game.Url));
+        }
+
+        /// <summary>Clicks at x, y in the window of that title, if it is open, and gives it a second.</summary>
+        private static bool Click(string title, int x, int y)
+        {
+            using (Process xdotool = Process.Start("xdotool", "search --name ^" + title + "$ mousemove --window %1 " + x + " " + y + " click 1"))
+            {
+                xdotool.WaitForExit();
+                Thread.Sleep(1000);
+                return xdotool.ExitCode == 0;
+            }
         }
     }
 }
