@@ -11,7 +11,7 @@ using System.Linq;
 using System.Net;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
-using System.Text;
+using System.Xml;
 
 namespace DalteDor
 {
@@ -77,12 +77,12 @@ namespace DalteDor
         /// <summary>RSA PKCS#1 v1.5 with SHA-256 over the exact bytes, as SelfUpdate.Verify checks it.</summary>
         private static byte[] Sign(byte[] data)
         {
-            using (Stream key = typeof(UpdateServer).Assembly.GetManifestResourceStream("release-key.xml"))
-            using (StreamReader reader = new StreamReader(key))
+            XmlDocument key = new XmlDocument();
+            using (Stream stream = typeof(UpdateServer).Assembly.GetManifestResourceStream("release-key.xml")) key.Load(stream);
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
             {
                 rsa.PersistKeyInCsp = false;
-                rsa.FromXmlString(reader.ReadToEnd());
+                rsa.FromXmlString(key.DocumentElement.OuterXml);
                 return rsa.SignData(data, CryptoConfig.MapNameToOID("SHA256"));
             }
         }
