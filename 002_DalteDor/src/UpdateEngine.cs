@@ -22,7 +22,8 @@ namespace DalteDor
         private const string JournalPath = "Launcher/transaction.xml";
         private const string CachePath = "Launcher/verification.xml";
         private const string DownloadPath = "Launcher/client-download";
-        private const int JournalLimit = 16777216;
+        // The largest manifest that is downloaded and the largest journal that is read.
+        private const int DocumentLimit = 16777216;
         private readonly string root, server, configuredServer;
         private readonly Action<ProgressInfo> progress;
         private readonly Func<bool> cancelled;
@@ -49,7 +50,7 @@ namespace DalteDor
         {
             Report("Client wird geprüft", "Das Client-Manifest wird vom Server abgerufen.", -1);
             Uri baseUri = SelfUpdate.BaseUri(server);
-            byte[] raw = SelfUpdate.Download(new Uri(baseUri, "manifest.json"), JournalLimit, cancelled);
+            byte[] raw = SelfUpdate.Download(new Uri(baseUri, "manifest.json"), DocumentLimit, cancelled);
             SelfUpdate.Verify(raw, Convert.FromBase64String(Encoding.ASCII.GetString(SelfUpdate.Download(new Uri(baseUri, "manifest.sig"), 4096, cancelled)).Trim()));
             Manifest manifest = SelfUpdate.Json<Manifest>(raw);
             // Files and baseFiles must both end up installed; remove and baseFiles may be missing.
@@ -116,11 +117,12 @@ namespace DalteDor
                 throw;
             }
 
+            foreach (UpdateFile f in install) hashes[f.Path] = f.Hash;
             VerificationState state = new VerificationState();
             foreach (UpdateFile f in listed)
             {
                 FileInfo file = new FileInfo(SelfUpdate.Local(root, f.Path));
-                state.Files.Add(new VerificationRecord { Path = f.Path, Hash = install.Contains(f) ? f.Hash : hashes[f.Path], Size = file.Length, ModifiedTicks = file.LastWriteTimeUtc.Ticks, CreatedTicks = file.CreationTimeUtc.Ticks });
+                state.Files.Add(new VerificationRecord { Path = f.Path, Hash = hashes[f.Path], Size = file.Length, ModifiedTicks = file.LastWriteTimeUtc.Ticks, CreatedTicks = file.CreationTimeUtc.Ticks });
             }
             using (MemoryStream stream = new MemoryStream()) { new DataContractSerializer(typeof(VerificationState)).WriteObject(stream, state); SelfUpdate.WriteAtomic(SelfUpdate.Local(root, CachePath), stream.ToArray()); }
             SelfUpdate.WriteAtomic(SelfUpdate.Local(root, "Launcher/last-sequence.txt"), Encoding.ASCII.GetBytes(manifest.Sequence.ToString(CultureInfo.InvariantCulture)));
@@ -137,9 +139,9 @@ namespace DalteDor
         {
             string path = SelfUpdate.Local(root, JournalPath);
             if (!File.Exists(path)) return;
-            if (new FileInfo(path).Length > JournalLimit) throw new InvalidDataException("Ungültiges Client-Updatejournal.");
+            if (new FileInfo(path).Length > DocumentLimit) throw new InvalidDataException("Ungültiges Client-Updatejournal.");
             Journal journal;
-            using (XmlReader reader = XmlReader.Create(path, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = JournalLimit })) journal = (Journal)new XmlSerializer(typeof(Journal)).Deserialize(reader);
+            using (XmlReader reader = XmlReader.Create(path, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = DocumentLimit })) journal = (Journal)new XmlSerializer(typeof(Journal)).Deserialize(reader);
             // The backup folder must lie inside root/Launcher, since it is deleted at the end.
             if (journal == null || journal.Directory == null || journal.Entries == null || journal.Entries.Any(e => e == null || e.Path == null) || !SelfUpdate.Local(root, journal.Directory).StartsWith(SelfUpdate.Local(root, "Launcher") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Ungültiges Client-Updatejournal.");
             Report("Client wird wiederhergestellt", "Ein unterbrochenes Update wird zurückgenommen.", -1);
