@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -312,7 +313,7 @@ namespace DalteDor {
       // A missing pid, or a process whose module cannot be read, counts as not running. The start
       // time and path must also match, which guards against a reused pid.
       try { using (Process p = Process.GetProcessById(pid)) return !p.HasExited && p.StartTime.ToUniversalTime().Ticks == startTicks && String.Equals(p.MainModule.FileName, expectedPath, StringComparison.OrdinalIgnoreCase); }
-      catch (ArgumentException) { return false; } catch (InvalidOperationException) { return false; }
+      catch (ArgumentException) { return false; } catch (InvalidOperationException) { return false; } catch (Win32Exception) { return false; }
     }
     public static bool RecoverIfNeeded(string root, string[] restartArgs) {
       if (!File.Exists(Local(root, "Launcher/self-update/journal.xml"))) return false;

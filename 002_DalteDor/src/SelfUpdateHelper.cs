@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -19,10 +20,11 @@ namespace DalteDor
         private static void WaitParent(string root, int pid, long start)
         {
             // Matching the start time and the executable path guards against a reused process id.
-            // ArgumentException means no process has that id, which is taken as the parent having
+            // ArgumentException means no process has that id, and InvalidOperationException or
+            // Win32Exception that it exited while being read; each is taken as the parent having
             // already exited.
             try { using (Process parent = Process.GetProcessById(pid)) { DateTime created = parent.StartTime; if (created.ToUniversalTime().Ticks != start || !string.Equals(parent.MainModule.FileName, SelfUpdate.Local(root, "DalteDor.exe"), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Der Launcher-Prozess passt nicht zum Update."); if (!parent.WaitForExit(60000)) throw new IOException("Der Launcher wurde nicht rechtzeitig beendet. Update abgebrochen."); } }
-            catch (ArgumentException) { }
+            catch (ArgumentException) { } catch (InvalidOperationException) { } catch (Win32Exception) { }
         }
         private static Mutex LockLauncher(string root)
         {
