@@ -91,11 +91,11 @@ namespace DalteDor
             }
 
             // The originals are backed up before the journal names them, so a journal on disk
-            // always has a complete backup to roll back to.
+            // always has a complete backup to roll back to. Without changes no journal is written.
             Journal journal = new Journal { Directory = "Launcher/client-backup" };
             journal.Entries.AddRange(install.Select(f => new JournalEntry { Path = f.Path, Hash = f.Hash }));
             journal.Entries.AddRange(delete.Select(f => new JournalEntry { Path = f.Path, Delete = true }));
-            try
+            if (Changed > 0) try
             {
                 foreach (JournalEntry entry in journal.Entries)
                 {
