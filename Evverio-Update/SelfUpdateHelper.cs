@@ -23,7 +23,7 @@ namespace DalteDor
             // ArgumentException means no process has that id, and InvalidOperationException or
             // Win32Exception that it exited while being read; each is taken as the parent having
             // already exited.
-            try { using (Process parent = Process.GetProcessById(pid)) { DateTime created = parent.StartTime; if (created.ToUniversalTime().Ticks != start || !string.Equals(parent.MainModule.FileName, SelfUpdate.Local(root, "DalteDor.exe"), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Der Launcher-Prozess passt nicht zum Update."); if (!parent.WaitForExit(60000)) throw new IOException("Der Launcher wurde nicht rechtzeitig beendet. Update abgebrochen."); } }
+            try { using (Process parent = Process.GetProcessById(pid)) { if (parent.StartTime.ToUniversalTime().Ticks != start || !string.Equals(parent.MainModule.FileName, SelfUpdate.Local(root, SelfUpdate.LauncherName), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Der Launcher-Prozess passt nicht zum Update."); if (!parent.WaitForExit(60000)) throw new IOException("Der Launcher wurde nicht rechtzeitig beendet. Update abgebrochen."); } }
             catch (ArgumentException) { } catch (InvalidOperationException) { } catch (Win32Exception) { }
         }
         private static Mutex LockLauncher(string root)
@@ -35,7 +35,7 @@ namespace DalteDor
         private static LauncherJournal Prepare(string root, string stage, string token)
         {
             Directory.CreateDirectory(Path.Combine(stage, "backup")); LauncherJournal journal = new LauncherJournal { Stage = stage, Token = token, Phase = "Prepared" }; using (Process process = Process.GetCurrentProcess()) { journal.HelperPid = process.Id; journal.HelperStart = process.StartTime.ToUniversalTime().Ticks; }
-            foreach (string file in new[] { "DalteDor.exe", "Evverio-Update.exe" })
+            foreach (string file in new[] { SelfUpdate.LauncherName, SelfUpdate.HelperName })
             {
                 // Original=false records that the file did not exist, so a restore deletes it. The
                 // backup's hash is read back to prove it was written correctly.
@@ -60,7 +60,7 @@ namespace DalteDor
         {
             // With an acknowledgement, the stage and token are passed so the new launcher can
             // confirm its start. Otherwise the launcher is only told that it was recovered.
-            string prefix = acknowledge ? "--launcher-ack " + SelfUpdate.Quote(stage) + " " + token + " " : "--launcher-recovered "; string arguments = prefix + string.Join(" ", SelfUpdate.RestartArgs(stage).Select(SelfUpdate.Quote).ToArray()); ProcessStartInfo info = new ProcessStartInfo(SelfUpdate.Local(root, "DalteDor.exe"), arguments) { WorkingDirectory = root, UseShellExecute = false }; return Process.Start(info);
+            string prefix = acknowledge ? "--launcher-ack " + SelfUpdate.Quote(stage) + " " + token + " " : "--launcher-recovered "; string arguments = prefix + string.Join(" ", SelfUpdate.RestartArgs(stage).Select(SelfUpdate.Quote)); return Process.Start(new ProcessStartInfo(SelfUpdate.Local(root, SelfUpdate.LauncherName), arguments) { WorkingDirectory = root, UseShellExecute = false });
         }
         private static bool AwaitAck(Process child, string stage, string token)
         {
@@ -79,7 +79,7 @@ namespace DalteDor
             // The running helper must be the staged helper.exe, and its hash must equal the
             // manifest entry for Evverio-Update.exe. Single() throws if the manifest lists that
             // entry zero or several times. The token must be exactly 32 hex digits with no dashes.
-            SelfUpdate.ValidateStage(root, stage); LauncherManifest manifest = SelfUpdate.StageManifest(root, stage); SelfUpdate.VerifyStagedFiles(root, stage, manifest); string helperPath = Process.GetCurrentProcess().MainModule.FileName; if (!string.Equals(helperPath, Path.Combine(stage, "helper.exe"), StringComparison.OrdinalIgnoreCase) || SelfUpdate.HashFile(helperPath) != manifest.Files.Single(f => f.Path == "Evverio-Update.exe").Hash) throw new InvalidDataException("Der gestartete Updatehelfer ist nicht der signierte Updatehelfer."); SelfUpdate.CheckInstalledSequence(root, manifest.Sequence); Guid parsedToken; if (!Guid.TryParseExact(token, "N", out parsedToken)) throw new InvalidDataException("Ungültiges Launcher-Updatetoken."); bool helperOwned;
+            SelfUpdate.ValidateStage(root, stage); LauncherManifest manifest = SelfUpdate.StageManifest(root, stage); SelfUpdate.VerifyStagedFiles(root, stage, manifest); string helperPath = Process.GetCurrentProcess().MainModule.FileName; if (!string.Equals(helperPath, Path.Combine(stage, "helper.exe"), StringComparison.OrdinalIgnoreCase) || SelfUpdate.HashFile(helperPath) != manifest.Files.Single(f => f.Path == SelfUpdate.HelperName).Hash) throw new InvalidDataException("Der gestartete Updatehelfer ist nicht der signierte Updatehelfer."); SelfUpdate.CheckInstalledSequence(root, manifest.Sequence); Guid parsedToken; if (!Guid.TryParseExact(token, "N", out parsedToken)) throw new InvalidDataException("Ungültiges Launcher-Updatetoken."); bool helperOwned;
             // The launcher mutex is released before the new launcher starts so that it can take
             // the mutex itself. The journal is saved before and after the copy loop, so an
             // interrupted run leaves a phase that recovery can act on. An existing journal blocks
