@@ -18,7 +18,6 @@ namespace DalteDor {
   public static class SelfUpdate {
     public const string LauncherName = "DalteDor.exe";
     public const string HelperName = "Evverio-Update.exe";
-    private const string PublicKey = "<RSAKeyValue><Modulus>rdWvK+IvRb0q9yKJPJZTeKur0h3Bal+f3aRvvKWocBN58LnhA2Ouwp0MUVZORil1tL6Vd0+Jqfc899J1QwY2ABd/gLwfheF1x/UREmzGfw9F9hsXhVmprW3nA2G6kzMYo8IMQfX7EJd63sicr2kp9Qp5j1pXR/AjEU1xaGDwM05SZMylsyndxw75NKsa3WSvkg+mfIruPQPFKmwM2973ijB+lSEXDHuxg+9eCzQFVuKhv+gjlhKJnO8JwOEY9k8xPDVoI6QgbPefrIIfoKDjImin1zUEsRj1Cvo1q48Gj++kbz5GKc0PMEbkN0V3LsPPrSV0PI47E7npar2MdQBKZMXyvBcvsMSqpjs3L7JEEBC/Wa8vYqECUwEpYDHDlL0zuthAN//DnJe80HHUTAF1bq7NmGV+Y55FmD32eZhJf1RZhXFaq/iMf2tOw50X1Ykp+dfEbhW8cL7o3OzJdwkvPcpHFPAxvsRGhzcW83f3VRPQAddhS7qa55JNpV+M6bGR</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
     private static readonly string[] Allowed = new[] { LauncherName, HelperName };
     private static readonly Dictionary<string, string> Resolved = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     private static readonly Dictionary<string, ReleasePointer> Pointers = new Dictionary<string, ReleasePointer>(StringComparer.OrdinalIgnoreCase);
@@ -115,7 +114,7 @@ namespace DalteDor {
         if (!rsa.VerifyData(raw, CryptoConfig.MapNameToOID("SHA256"), signature)) throw new InvalidDataException("Launcher-Updatesignatur stimmt nicht. Es wurden keine Dateien verändert.");
       }
     }
-    public static bool HashText(string value) { return value != null && value.Length == 64 && value.All(c => (c >= '0' && c <= '9') || (c >= 'a' && c <= 'f')); }
+    public static bool IsHashText(string value) { return value != null && value.Length == 64 && value.All(c => (c >= '0' && c <= '9') || (c >= 'a' && c <= 'f')); }
     public static string HashFile(string path) { using (var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "").ToLowerInvariant(); }
     public static LauncherManifest ParseManifest(byte[] raw, byte[] signature) {
       Verify(raw, signature);
@@ -126,7 +125,7 @@ namespace DalteDor {
       var seen = new HashSet<string>(StringComparer.Ordinal);
       // Hashes must be 64 lowercase hex characters, matching the format HashFile produces, so a
       // plain string comparison is enough.
-      foreach (var f in m.Files) if (f == null || !Allowed.Contains(f.Path) || !seen.Add(f.Path) || !HashText(f.Hash) || f.Size <= 0 || f.Size > 67108864) throw new InvalidDataException("Unerlaubte Launcher-Updatedatei.");
+      foreach (var f in m.Files) if (f == null || !Allowed.Contains(f.Path) || !seen.Add(f.Path) || !IsHashText(f.Hash) || f.Size <= 0 || f.Size > 67108864) throw new InvalidDataException("Unerlaubte Launcher-Updatedatei.");
       return m;
     }
     public static LauncherManifest StageManifest(string root, string stage) {
@@ -306,7 +305,7 @@ namespace DalteDor {
       LauncherJournal j; var settings=new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=32768}; using (var reader=XmlReader.Create(path,settings)) j = (LauncherJournal)new XmlSerializer(typeof(LauncherJournal)).Deserialize(reader);
       // The journal must name the same two allowed files once each, and any file flagged Original
       // must carry a valid hash.
-      Guid tokenId; if (j == null || !Guid.TryParseExact(j.Token, "N", out tokenId) || !new[] { "Prepared", "Committing", "Committed", "Complete", "RolledBack" }.Contains(j.Phase) || j.Files == null || j.Files.Count != 2 || !j.Files.All(f => f != null && Allowed.Contains(f.Path) && (!f.Original || HashText(f.OriginalHash))) || j.Files.Select(f => f.Path).Distinct().Count() != 2) throw new InvalidDataException("Ungültiges Launcher-Updatejournal.");
+      Guid tokenId; if (j == null || !Guid.TryParseExact(j.Token, "N", out tokenId) || !new[] { "Prepared", "Committing", "Committed", "Complete", "RolledBack" }.Contains(j.Phase) || j.Files == null || j.Files.Count != 2 || !j.Files.All(f => f != null && Allowed.Contains(f.Path) && (!f.Original || IsHashText(f.OriginalHash))) || j.Files.Select(f => f.Path).Distinct().Count() != 2) throw new InvalidDataException("Ungültiges Launcher-Updatejournal.");
       ValidateStage(root, j.Stage); return j;
     }
     public static bool Running(int pid, long startTicks, string expectedPath) {

@@ -56,7 +56,7 @@ namespace DalteDor
             // Files and baseFiles must both end up installed; remove and baseFiles may be missing.
             List<UpdateFile> listed = manifest == null || manifest.Files == null ? null : manifest.Files.Concat(manifest.BaseFiles ?? new List<UpdateFile>()).ToList();
             List<UpdateFile> removed = manifest == null ? null : manifest.Remove ?? new List<UpdateFile>();
-            if (listed == null || manifest.Format != 1 || manifest.Sequence <= 0 || String.IsNullOrWhiteSpace(manifest.Version) || manifest.Version.Length > 80 || manifest.Version.Any(Char.IsControl) || listed.Any(f => f == null || !SelfUpdate.HashText(f.Hash) || f.Size < 0) || removed.Any(f => f == null) || listed.Concat(removed).Any(f => f.Path == null)) throw new InvalidDataException("Ungültiges Client-Manifest.");
+            if (listed == null || manifest.Format != 1 || manifest.Sequence <= 0 || String.IsNullOrWhiteSpace(manifest.Version) || manifest.Version.Length > 80 || manifest.Version.Any(Char.IsControl) || listed.Any(f => f == null || !SelfUpdate.IsHashText(f.Hash) || f.Size < 0) || removed.Any(f => f == null) || listed.Concat(removed).Any(f => f.Path == null)) throw new InvalidDataException("Ungültiges Client-Manifest.");
             foreach (UpdateFile f in listed.Concat(removed)) SelfUpdate.Local(root, f.Path);
             SelfUpdate.ValidateClientRelease(server, manifest.Sequence, manifest.Version);
             Version = manifest.Version;
