@@ -142,8 +142,8 @@ sealed class LauncherForm : Form {
     }
     protected override void OnHandleCreated(EventArgs e){
         base.OnHandleCreated(e);
-        // Attribute 20 is passed with value 1. A missing DLL or entry point is ignored so the
-        // launcher still starts.
+        // Attribute 20, DWMWA_USE_IMMERSIVE_DARK_MODE, set to 1 gives the window a dark title bar.
+        // A missing DLL or entry point is ignored so the launcher still starts.
         try { int enabled=1; DwmSetWindowAttribute(Handle,20,ref enabled,4); } catch(DllNotFoundException) {} catch(EntryPointNotFoundException) {}
     }
     protected override void Dispose(bool disposing){

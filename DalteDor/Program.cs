@@ -120,17 +120,17 @@ namespace DalteDor
                     // so rendering the UI never touches installed files.
                     if (args.Length == 2 && args[0] == "--render-ui")
                     {
-                        using (LauncherForm test = new LauncherForm(root, server, true))
+                        using (LauncherForm preview = new LauncherForm(root, server, true))
                         {
-                            test.Render(args[1]);
+                            preview.Render(args[1]);
                         }
                         return 0;
                     }
                     if (args.Length == 2 && args[0] == "--render-ui-error")
                     {
-                        using (LauncherForm test = new LauncherForm(root, server, true))
+                        using (LauncherForm preview = new LauncherForm(root, server, true))
                         {
-                            test.RenderFailure(args[1]);
+                            preview.RenderFailure(args[1]);
                         }
                         return 0;
                     }
