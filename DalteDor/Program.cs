@@ -1,14 +1,7 @@
-using Microsoft.Win32;
 using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 #pragma warning disable CA1416
